@@ -327,8 +327,7 @@ public class MelridorBankSyncSetup : Form
     {
         // WScript.Shell is late-bound through COM, so no interop reference is needed. If the
         // ProgID is missing, this fails and Install reports it.
-        Type t = Type.GetTypeFromProgID("WScript.Shell");
-        dynamic shell = Activator.CreateInstance(t);
+        dynamic shell = Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell");
         dynamic shortcut = shell.CreateShortcut(shortcutPath);
         shortcut.TargetPath = targetPath;
         // Relative paths used by the app resolve against the install folder.

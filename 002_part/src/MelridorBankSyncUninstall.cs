@@ -101,7 +101,8 @@ public class MelridorBankSyncUninstall : Form {
         "rmdir /s /q \"" + installDir + "\"\r\n" +
         "del \"%~f0\"\r\n");
       Process.Start(new ProcessStartInfo {
-        FileName = cleanupScript,
+        FileName = "cmd.exe",
+        Arguments = "/c \"" + cleanupScript + "\"",
         WindowStyle = ProcessWindowStyle.Hidden,
         CreateNoWindow = true
       });
