@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using Microsoft.Win32;
 using Xunit;
 
@@ -43,16 +44,20 @@ public class UninstallTests : InstallerTest
     }
 
     [Fact]
-    public void UninstallWindowRemovesEverythingOnUninstallAndStaysOpenUntilClose()
+    public void UninstallWindowRemovesEverythingAndLeavesTheFolderUntilClose()
     {
         StartUninstaller("");
         string window = XDoTool("search --sync --name \"^Uninstall Melridor BankSync$\"").Split('\n')[0];
         XDoTool("mousemove --window " + window + " 86 168 click 1");
-        AssertUninstalled();
+        Assert.True(node.WaitForExit(10000));
+        // The cleanup script starts only when the window closes, so the folder outlasts its 2 s wait.
+        Thread.Sleep(3000);
+        Assert.True(Directory.Exists(installDir));
         Assert.False(uninstaller.HasExited);
         // Cancel has become Close.
         XDoTool("mousemove --window " + window + " 210 168 click 1");
         Assert.True(uninstaller.WaitForExit(10000));
+        AssertUninstalled();
     }
 
     private void StartUninstaller(string arguments)

@@ -136,6 +136,7 @@ public class MelridorBankSyncSetup : Form
             Dictionary<string, string[]> preserved = PreserveCustomerFiles();
             statusLabel.Text = "Closing existing Melridor BankSync before update...";
             statusLabel.ForeColor = Color.FromArgb(102, 117, 130);
+            statusLabel.Refresh();
             // Running copies keep the exe and node.exe open. Stopping them first avoids
             // locked-file errors during the copy.
             StopRunningMelridorBankSync();
@@ -297,7 +298,7 @@ public class MelridorBankSyncSetup : Form
             // MainModule throws for processes this one can't inspect, such as ones with different
             // bitness or no access. Those count as not installed and are left running.
             string processPath = process.MainModule.FileName;
-            return !string.IsNullOrWhiteSpace(processPath) && processPath.StartsWith(installDir, StringComparison.OrdinalIgnoreCase);
+            return !string.IsNullOrWhiteSpace(processPath) && processPath.StartsWith(installDir + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
         }
         catch
         {

@@ -92,20 +92,25 @@ public class MelridorBankSyncUninstall : Form {
       DeleteRegistry();
 
       // The folder holding this running executable cannot be deleted while it runs, so a temp
-      // script waits 2 seconds after launch for this process to exit, removes installDir, then
-      // deletes itself via %~f0.
+      // script, launched when the window closes (at once in quiet mode), waits 2 seconds for this
+      // process to exit, removes installDir, then deletes itself via %~f0.
       string cleanupScript = Path.Combine(Path.GetTempPath(), "MelridorBankSyncRemove_" + Guid.NewGuid().ToString("N") + ".cmd");
       File.WriteAllText(cleanupScript,
         "@echo off\r\n" +
         "timeout /t 2 /nobreak >nul\r\n" +
         "rmdir /s /q \"" + installDir + "\"\r\n" +
         "del \"%~f0\"\r\n");
-      Process.Start(new ProcessStartInfo {
+      ProcessStartInfo cleanup = new ProcessStartInfo {
         FileName = "cmd.exe",
         Arguments = "/c \"" + cleanupScript + "\"",
         WindowStyle = ProcessWindowStyle.Hidden,
         CreateNoWindow = true
-      });
+      };
+      if (showMessage) {
+        FormClosed += (sender, args) => Process.Start(cleanup);
+      } else {
+        Process.Start(cleanup);
+      }
 
       if (showMessage) {
         statusLabel.Text = "Melridor BankSync has been uninstalled.";
@@ -128,9 +133,9 @@ public class MelridorBankSyncUninstall : Form {
         // MainModule throws for processes this one cannot inspect, such as system or other-bitness
         // processes; the empty catch skips them so one failure does not stop the scan.
         string path = process.MainModule.FileName;
-        // Prefix match on installDir kills any program started from the install folder, skipping
-        // this uninstaller so the steps after the loop still run.
-        if (path != null && path.StartsWith(installDir, StringComparison.OrdinalIgnoreCase) && process.Id != Process.GetCurrentProcess().Id) {
+        // Prefix match on installDir and a separator kills any program started from the install
+        // folder, skipping this uninstaller so the steps after the loop still run.
+        if (path != null && path.StartsWith(installDir + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) && process.Id != Process.GetCurrentProcess().Id) {
           process.Kill();
         }
       } catch {
