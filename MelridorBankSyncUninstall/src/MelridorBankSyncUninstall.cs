@@ -127,8 +127,7 @@ public class MelridorBankSyncUninstall : Form {
   }
 
   private void StopKnownProcesses() {
-    Process[] processes = Process.GetProcesses();
-    foreach (Process process in processes) {
+    foreach (Process process in Process.GetProcesses()) {
       try {
         // MainModule throws for processes this one cannot inspect, such as system or other-bitness
         // processes; the empty catch skips them so one failure does not stop the scan.
