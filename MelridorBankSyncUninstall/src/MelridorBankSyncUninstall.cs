@@ -86,7 +86,7 @@ public class MelridorBankSyncUninstall : Form {
   /// </summary>
   private void DoUninstall(bool showMessage) {
     try {
-      StopKnownProcesses();
+      StopInstalledProcesses();
       DeleteShortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "Melridor BankSync.lnk"));
       DeleteShortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.StartMenu), "Melridor BankSync.lnk"));
       DeleteRegistry();
@@ -126,7 +126,7 @@ public class MelridorBankSyncUninstall : Form {
     }
   }
 
-  private void StopKnownProcesses() {
+  private void StopInstalledProcesses() {
     foreach (Process process in Process.GetProcesses()) {
       try {
         // MainModule throws for processes this one cannot inspect, such as system or other-bitness
