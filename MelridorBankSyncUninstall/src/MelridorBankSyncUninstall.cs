@@ -106,17 +106,15 @@ public class MelridorBankSyncUninstall : Form {
         WindowStyle = ProcessWindowStyle.Hidden,
         CreateNoWindow = true
       };
-      if (showMessage) {
-        FormClosed += (sender, args) => Process.Start(cleanup);
-      } else {
-        Process.Start(cleanup);
-      }
 
       if (showMessage) {
+        FormClosed += (sender, args) => Process.Start(cleanup);
         statusLabel.Text = "Melridor BankSync has been uninstalled.";
         statusLabel.ForeColor = Color.FromArgb(15, 118, 110);
         uninstallButton.Enabled = false;
         cancelButton.Text = "Close";
+      } else {
+        Process.Start(cleanup);
       }
     } catch (Exception ex) {
       if (showMessage) {
